@@ -37,7 +37,7 @@ public class ProgramTests
 
     private static string Temp(string extension, byte[] bytes)
     {
-        var path = Path.GetTempFileName() + extension;
+        var path = Path.GetTempPath() + Guid.NewGuid() + extension;
         File.WriteAllBytes(path, bytes);
         return path;
     }
