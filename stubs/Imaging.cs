@@ -28,7 +28,7 @@ public class BitmapDecoder
     public uint PixelWidth => (uint)codec.Info.Width;
     public uint PixelHeight => (uint)codec.Info.Height;
 
-    // Reads the header only.
+    // Decodes no pixel: SKCodec reads the header.
     public static Task<BitmapDecoder> CreateAsync(IRandomAccessStream stream)
     {
         var data = SKData.Create((Stream)stream);
