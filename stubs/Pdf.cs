@@ -9,21 +9,22 @@ namespace Windows.Data.Pdf;
 public class PdfDocument
 {
     private byte[] bytes = [];
-    public uint PageCount { get; private init; }
+    private IList<SizeF> sizes = [];
+    public uint PageCount => (uint)sizes.Count;
 
     public static async Task<PdfDocument> LoadFromFileAsync(StorageFile file)
     {
         var bytes = await File.ReadAllBytesAsync(file.Path);
-        return new PdfDocument { bytes = bytes, PageCount = (uint)Conversion.GetPageCount(bytes) };
+        return new PdfDocument { bytes = bytes, sizes = Conversion.GetPageSizes(bytes) };
     }
 
-    public PdfPage GetPage(uint index) => new(bytes, (int)index);
+    public PdfPage GetPage(uint index) => new(bytes, (int)index, sizes[(int)index]);
 }
 
-public sealed class PdfPage(byte[] pdf, int index) : IDisposable
+// Size is in points.
+public sealed class PdfPage(byte[] pdf, int index, SizeF size) : IDisposable
 {
-    // In points.
-    public SizeF Size { get; } = Conversion.GetPageSize(pdf, index);
+    public SizeF Size => size;
 
     public Task RenderToStreamAsync(IRandomAccessStream stream, PdfPageRenderOptions options)
     {
